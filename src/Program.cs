@@ -118,6 +118,7 @@ namespace SelveNor
                     SharedSettingsRegistryValueProvider.GenerateInitLogs = false;
                 }
 
+                CliBootstrapSupport.Instance.Register("cli", new CliBootstrapper());
                 ClassFactory.Bootstrap(CliBootstrapSupport.Instance.GetBootstrapper(args));
 
                 var logic = new CoreLogic(ClassFactory.Instance);

@@ -319,7 +319,7 @@ namespace SelveNor
         /// Download a file from the server
         /// </summary>
         /// <returns></returns>
-        public async Task DownloadFileAsync(ISyncLocalFileInfo localInfo, RemoteFileInfo remoteInfo, bool makeBackup)
+        public async Task DownloadFileAsync(ISyncLocalFileInfo localInfo, RemoteFileInfo remoteInfo, bool makeBackup = false)
         {
             IFolderSynchronizer folderSynchronizer = syncFileInfo.Synchronizer;
             if(remoteInfo == null)

@@ -1,0 +1,13 @@
+namespace SelveNor.FileSystem
+{
+    public enum RemoteDiskLogAction
+    {
+        Invalid,
+        Create,
+        Delete,
+        PermanentDelete,
+        Restore,
+        Move,
+        Rename,
+    }
+}

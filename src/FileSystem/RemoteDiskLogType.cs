@@ -1,0 +1,8 @@
+namespace SelveNor.FileSystem
+{
+    public enum RemoteDiskLogType
+    {
+        Folder,
+        File,
+    }
+}

@@ -1,0 +1,6 @@
+namespace SelveNor.Fta
+{
+    public class BinaryUploadInterface : IUploadInterface
+    {
+    }
+}

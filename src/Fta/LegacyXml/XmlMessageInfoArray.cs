@@ -1,0 +1,7 @@
+namespace SelveNor.Fta.LegacyXml
+{
+    public class XmlMessageInfoArray
+    {
+        public XmlMessage[] Messages { get; set; }
+    }
+}

@@ -1,0 +1,6 @@
+namespace SelveNor.Fta
+{
+    public class MultipartUploadInterface : IUploadInterface
+    {
+    }
+}

@@ -1,0 +1,25 @@
+namespace SelveNor.HttpHelpers
+{
+    /// <summary>
+    /// The server's API paths, under "api" on the server's address.
+    /// </summary>
+    public static class ApiUrls
+    {
+        public const string Root = "api";
+
+        /// <summary>
+        /// GET: the account's server settings.
+        /// </summary>
+        public const string Settings = "/settings";
+
+        /// <summary>
+        /// POST &lt;logon&gt; with email and password, without a key: the user's API key.
+        /// </summary>
+        public const string SessionLogon = "/session";
+
+        /// <summary>
+        /// Uploaded attachments; "/{id}" is one of them.
+        /// </summary>
+        public const string SessionAttachment = "/attachment";
+    }
+}

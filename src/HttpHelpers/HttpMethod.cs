@@ -1,0 +1,10 @@
+namespace SelveNor.HttpHelpers
+{
+    public enum HttpMethod
+    {
+        Get,
+        Post,
+        Put,
+        Delete,
+    }
+}

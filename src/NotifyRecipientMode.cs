@@ -1,0 +1,8 @@
+namespace SelveNor
+{
+    public enum NotifyRecipientMode
+    {
+        NotifyAllRecipients,
+        DoNotNotifyRecipients,
+    }
+}

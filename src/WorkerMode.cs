@@ -1,0 +1,15 @@
+namespace SelveNor
+{
+    public enum WorkerMode
+    {
+        None,
+        UploadAndSend,
+        FileRequest,
+        FileDropAnonymous,
+        FileDropAuthenticated,
+        FileLink,
+        Download,
+        Sync,
+        GetApiKey,
+    }
+}
