@@ -4,7 +4,7 @@ using SelveNor.Wcf;
 
 namespace SelveNor.Fta
 {
-    public class UploaderWorker
+    public partial class UploaderWorker
     {
         private readonly Uploader uploader;
 
@@ -16,10 +16,6 @@ namespace SelveNor.Fta
         public Task<string> UploadAttachmentAsync(UploadAttachmentSession session, UploadAttachmentCallback callback) => throw new NotImplementedException();
 
         public Task<UploadedAttachmentInfo> GetAttachmentInfoAsync(string attachmentId) => throw new NotImplementedException();
-
-        public Task<UploadedAttachmentInfo> GetAttachmentFileDropInfoAsync(string attachmentId) => throw new NotImplementedException();
-
-        public Task DeleteAttachmentsInMessageAsync(string messageId) => throw new NotImplementedException();
 
         public Task<string[]> ValidateRecipientsAsync(string[] recipients) => throw new NotImplementedException();
     }

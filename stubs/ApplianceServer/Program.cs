@@ -23,6 +23,7 @@ namespace ApplianceServer
             AccountApi.Map(app, store);
             AttachmentApi.Map(app, store);
             MessageApi.Map(app, store);
+            InboxApi.Map(app, store);
             FileDropApi.Map(app, store);
             ShareApi.Map(app, store);
             SignInPages.Map(app, store);
