@@ -4,6 +4,7 @@ using SelveNor.HttpHelpers;
 using SelveNor.Services;
 using SelveNor.Services.XmlServices;
 using SelveNor.Settings;
+using SelveNor.Wcf;
 
 namespace SelveNor.Windows
 {
@@ -24,6 +25,7 @@ namespace SelveNor.Windows
             factory.Register<IUploadInterface, BinaryUploadInterface>();
             factory.Register<IUploadAttachmentState, UploadSessionStorageXml>();
             factory.Register<ILocalFileSystem, LocalFileSystem>();
+            factory.Register<ISessionApiKeyProvider, BrowserSessionApiKeyProvider>();
         }
 
         public void Load(IClassFactory factory)

@@ -34,6 +34,8 @@ namespace ZendaRex.Tests
         /// </summary>
         public string PathPrefix { get; set; }
 
+        public System.Collections.Generic.Dictionary<string, string> Environment { get; } = new System.Collections.Generic.Dictionary<string, string>();
+
         public string File(string name, string content)
         {
             var path = Path.Combine(WorkDir, name);
@@ -59,7 +61,11 @@ namespace ZendaRex.Tests
             info.Environment["XDG_CONFIG_HOME"] = Path.Combine(Home, ".config");
             if (PathPrefix != null)
             {
-                info.Environment["PATH"] = PathPrefix + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH");
+                info.Environment["PATH"] = PathPrefix + Path.PathSeparator + System.Environment.GetEnvironmentVariable("PATH");
+            }
+            foreach (var variable in Environment)
+            {
+                info.Environment[variable.Key] = variable.Value;
             }
             using var process = Process.Start(info);
             var stdout = process.StandardOutput.ReadToEndAsync();
