@@ -1,3 +1,6 @@
+using System.IO;
+using System.Threading.Tasks;
+
 namespace SelveNor.Fta
 {
     /// <summary>
@@ -5,5 +8,10 @@ namespace SelveNor.Fta
     /// </summary>
     public interface IUploadInterface
     {
+        /// <summary>
+        /// Sends content as the chunk at index of the attachment; fileName names it where the
+        /// encoding has a place for it.
+        /// </summary>
+        Task UploadChunkAsync(Uploader uploader, string attachmentId, int index, Stream content, string fileName);
     }
 }

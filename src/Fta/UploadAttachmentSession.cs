@@ -15,5 +15,15 @@ namespace SelveNor.Fta
         /// No state is kept for a resume.
         /// </summary>
         public bool IsStatelessUpload { get; set; }
+
+        /// <summary>
+        /// The server's attachment of this upload; null until it is created.
+        /// </summary>
+        public string AttachmentId { get; set; }
+
+        /// <summary>
+        /// The chunk length the upload began with (0: in one piece); a resume keeps it.
+        /// </summary>
+        public long StartedChunkLength { get; set; }
     }
 }

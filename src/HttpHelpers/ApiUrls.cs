@@ -1,3 +1,5 @@
+using System.Globalization;
+
 namespace SelveNor.HttpHelpers
 {
     /// <summary>
@@ -21,5 +23,34 @@ namespace SelveNor.HttpHelpers
         /// Uploaded attachments; "/{id}" is one of them.
         /// </summary>
         public const string SessionAttachment = "/attachment";
+
+        /// <summary>
+        /// PUT (raw bytes) or POST (multipart/form-data, part "file"): one chunk of an
+        /// attachment's content.
+        /// </summary>
+        public static string AttachmentChunk(string attachmentId, int index)
+        {
+            return SessionAttachment + "/" + attachmentId + "/chunk/" + index.ToString(CultureInfo.InvariantCulture);
+        }
+
+        /// <summary>
+        /// POST &lt;message&gt;: sends a message; answers its id.
+        /// </summary>
+        public const string Message = "/message";
+
+        /// <summary>
+        /// POST &lt;recipients&gt; with email fields: the &lt;invalid&gt; ones, with the reason.
+        /// </summary>
+        public const string ValidateRecipients = "/recipients/validate";
+
+        /// <summary>
+        /// POST &lt;file_request&gt;: answers the request's url.
+        /// </summary>
+        public const string FileRequest = "/filerequest";
+
+        /// <summary>
+        /// POST &lt;user&gt; with an email, as an administrator: that user's API key.
+        /// </summary>
+        public const string UserApiKey = "/apikey";
     }
 }

@@ -16,6 +16,11 @@ namespace SelveNor.Services
         UploadAttachmentSession PickOrCreateSession(string filePath, string alias, bool stateless);
 
         /// <summary>
+        /// Keeps the session so its upload can resume; a stateless one is not kept.
+        /// </summary>
+        void SaveSession(UploadAttachmentSession session);
+
+        /// <summary>
         /// Forgets the state of an attachment.
         /// </summary>
         void DropAttachment(string attachmentId);

@@ -114,4 +114,35 @@ namespace ApplianceServer
 
         public string Text { get; set; }
     }
+
+    public class StoredLink
+    {
+        public string AttachmentId { get; set; }
+
+        public string Owner { get; set; }
+
+        /// <summary>
+        /// Null: no password asked.
+        /// </summary>
+        public string Password { get; set; }
+
+        public bool RequireAuthentication { get; set; }
+
+        public bool DownloadReceipt { get; set; }
+
+        public DateTime? ExpiresAt { get; set; }
+    }
+
+    public class StoredFileRequest
+    {
+        public string Owner { get; set; }
+
+        public string Subject { get; set; }
+
+        public string Message { get; set; }
+
+        public bool Multiuse { get; set; }
+
+        public DateTime? ExpiresAt { get; set; }
+    }
 }
