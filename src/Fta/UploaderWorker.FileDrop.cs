@@ -1,5 +1,6 @@
 using System;
 using System.Threading.Tasks;
+using SelveNor.HttpHelpers;
 using SelveNor.Wcf;
 
 namespace SelveNor.Fta
@@ -8,6 +9,12 @@ namespace SelveNor.Fta
     {
         public Task<UploadedAttachmentInfo> GetAttachmentFileDropInfoAsync(string attachmentId) => throw new NotImplementedException();
 
-        public Task DeleteAttachmentsInMessageAsync(string messageId) => throw new NotImplementedException();
+        /// <summary>
+        /// Deletes the attachments of a received message on the server.
+        /// </summary>
+        public Task DeleteAttachmentsInMessageAsync(string messageId)
+        {
+            return uploader.ExecuteRequestWithLoginAsync(ApiUrls.Inbox + "/" + Uri.EscapeDataString(messageId) + "/attachments", HttpMethod.Delete, null, false);
+        }
     }
 }

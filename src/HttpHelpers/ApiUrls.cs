@@ -21,5 +21,17 @@ namespace SelveNor.HttpHelpers
         /// Uploaded attachments; "/{id}" is one of them.
         /// </summary>
         public const string SessionAttachment = "/attachment";
+
+        /// <summary>
+        /// GET: the account's received messages (?hours=N or ?since=UTC time); "/{id}" one of
+        /// them, "/{id}/attachments" its attachments (DELETE).
+        /// </summary>
+        public const string Inbox = "/inbox";
+
+        /// <summary>
+        /// POST &lt;filedrop&gt; under a drop's upload key: delivers its uploads to the drop's
+        /// owner; "/attachment/{id}" is the state of one of them.
+        /// </summary>
+        public const string FileDrop = "/filedrop";
     }
 }

@@ -12,28 +12,13 @@ namespace ApplianceServer
         {
             app.MapGet("/api/settings", (HttpRequest request) =>
             {
-                var account = Xml.Authenticate(request, store);
+                var account = Xml.Authenticate(request, store) ?? FileDropApi.FindOwner(request, store);
                 if (account == null)
                 {
                     return Xml.Unauthorized();
                 }
-                var s = store.Config.Settings;
-                var body = new XElement("settings",
-                    new XElement("version", s.Version),
-                    new XElement("email", account.Email),
-                    new XElement("blocked_extensions", string.Join(",", s.BlockedExtensions)));
-                if (s.MaxFileSize > 0)
-                {
-                    body.Add(new XElement("max_file_size", s.MaxFileSize.ToString(CultureInfo.InvariantCulture)));
-                }
-                if (s.MaxExpirationDays > 0)
-                {
-                    body.Add(new XElement("max_expiration_days", s.MaxExpirationDays.ToString(CultureInfo.InvariantCulture)));
-                }
-                if (s.ChunkSize > 0)
-                {
-                    body.Add(new XElement("chunk_size", s.ChunkSize.ToString(CultureInfo.InvariantCulture)));
-                }
+                var body = SettingsXml(store.Config.Settings);
+                body.Add(new XElement("email", account.Email));
                 return Xml.Ok(body);
             });
 
@@ -47,6 +32,29 @@ namespace ApplianceServer
                 }
                 return Xml.Ok(new XElement("logon", new XElement("api_key", account.ApiKey)));
             });
+        }
+
+        /// <summary>
+        /// The server's settings as &lt;settings&gt;.
+        /// </summary>
+        public static XElement SettingsXml(ServerSettings s)
+        {
+            var body = new XElement("settings",
+                new XElement("version", s.Version),
+                new XElement("blocked_extensions", string.Join(",", s.BlockedExtensions)));
+            if (s.MaxFileSize > 0)
+            {
+                body.Add(new XElement("max_file_size", s.MaxFileSize.ToString(CultureInfo.InvariantCulture)));
+            }
+            if (s.MaxExpirationDays > 0)
+            {
+                body.Add(new XElement("max_expiration_days", s.MaxExpirationDays.ToString(CultureInfo.InvariantCulture)));
+            }
+            if (s.ChunkSize > 0)
+            {
+                body.Add(new XElement("chunk_size", s.ChunkSize.ToString(CultureInfo.InvariantCulture)));
+            }
+            return body;
         }
     }
 }

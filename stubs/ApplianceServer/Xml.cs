@@ -33,10 +33,18 @@ namespace ApplianceServer
         }
 
         /// <summary>
-        /// The account of the request's API key (HTTP Basic, the key as user name, password
-        /// "x"), or null.
+        /// The account of the request's API key, or null.
         /// </summary>
         public static Account Authenticate(HttpRequest request, Store store)
+        {
+            var key = ReadKey(request);
+            return key == null ? null : store.FindByKey(key);
+        }
+
+        /// <summary>
+        /// The request's API key (HTTP Basic, the key as user name, password "x"), or null.
+        /// </summary>
+        public static string ReadKey(HttpRequest request)
         {
             var header = request.Headers.Authorization.ToString();
             if (!header.StartsWith("Basic ", StringComparison.OrdinalIgnoreCase))
@@ -57,7 +65,7 @@ namespace ApplianceServer
             {
                 return null;
             }
-            return store.FindByKey(decoded.Substring(0, i));
+            return decoded.Substring(0, i);
         }
 
         public static IResult Unauthorized()
