@@ -20,7 +20,7 @@ namespace SelveNor.Fta
                 {
                     throw new InvalidDataException(Utils.FormatInvariant($"The file has {stream.Length} bytes, the server's has {attachment.Size}"));
                 }
-                var checksum = Convert.ToHexString(await SHA256.HashDataAsync(stream));
+                var checksum = Convert.ToHexStringLower(await SHA256.HashDataAsync(stream));
                 if (!string.Equals(checksum, attachment.Checksum, StringComparison.OrdinalIgnoreCase))
                 {
                     throw new InvalidDataException(Utils.FormatInvariant($"The file's checksum {checksum} is not the server's {attachment.Checksum}"));
