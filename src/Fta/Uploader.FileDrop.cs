@@ -44,6 +44,10 @@ namespace SelveNor.Fta
             }
             var content = new StringContent(body.ToString(), Encoding.UTF8, Services.ContentEncoder.ContentType);
             var response = await ExecuteRequestAsync(fileDropUri, HttpMethod.Post, content, false);
+            foreach (var id in attachmentIds)
+            {
+                ConfirmAttachmentUsage(id);
+            }
             return new FileDropResult { Response = response.Content };
         }
     }

@@ -7,7 +7,13 @@ namespace SelveNor.Fta
 {
     public partial class UploaderWorker
     {
-        public Task<UploadedAttachmentInfo> GetAttachmentFileDropInfoAsync(string attachmentId) => throw new NotImplementedException();
+        /// <summary>
+        /// The state of an attachment uploaded under a FileDrop's key.
+        /// </summary>
+        public Task<UploadedAttachmentInfo> GetAttachmentFileDropInfoAsync(string attachmentId)
+        {
+            return GetAttachmentInfoAsync(attachmentId);
+        }
 
         /// <summary>
         /// Deletes the attachments of a received message on the server.

@@ -58,11 +58,5 @@ namespace SelveNor.HttpHelpers
         /// them, "/{id}/attachments" its attachments (DELETE).
         /// </summary>
         public const string Inbox = "/inbox";
-
-        /// <summary>
-        /// POST &lt;filedrop&gt; under a drop's upload key: delivers its uploads to the drop's
-        /// owner; "/attachment/{id}" is the state of one of them.
-        /// </summary>
-        public const string FileDrop = "/filedrop";
     }
 }

@@ -92,7 +92,7 @@ namespace ApplianceServer
 
             app.MapGet("/api/attachment/{id}", (HttpRequest request, string id) =>
             {
-                var account = Xml.Authenticate(request, store);
+                var account = Xml.Authenticate(request, store) ?? FileDropApi.FindOwner(request, store);
                 if (account == null)
                 {
                     return Xml.Unauthorized();
@@ -140,11 +140,12 @@ namespace ApplianceServer
         }
 
         /// <summary>
-        /// Who may upload: the owner the attachments get, or null.
+        /// Who may upload: the owner the attachments get (a FileDrop's upload key gives its
+        /// owner), or null.
         /// </summary>
         public static string Authenticate(HttpRequest request, Store store)
         {
-            return Xml.Authenticate(request, store)?.Email;
+            return (Xml.Authenticate(request, store) ?? FileDropApi.FindOwner(request, store))?.Email;
         }
     }
 }
