@@ -32,7 +32,7 @@ namespace SelveNor.Fta.LegacyXml
         /// The folder of mask for this message: %YYYY% %YY% %MM% %DD% %M% %D% from its date,
         /// %DOMAIN[:n]% %SENDER[:n]% %SUBJECT[:n]% from its sender and subject (cropped to n
         /// characters, with what a file name can't hold replaced by '_'), %% a literal %. Each
-        /// folder name is cropped to maxFolderLength. Null when a field is unknown or has no value.
+        /// folder name is cropped to maxFolderLength. Null when a field is unknown or malformed.
         /// </summary>
         public string ResolvePath(string mask, int maxFolderLength)
         {
@@ -87,11 +87,7 @@ namespace SelveNor.Fta.LegacyXml
                 case "SUBJECT": value = Subject; break;
                 default: return null;
             }
-            if (string.IsNullOrEmpty(value))
-            {
-                return null;
-            }
-            return string.Concat(value.Take(length).Select(c => InvalidNameChars.Contains(c) ? '_' : c));
+            return string.Concat((value ?? "").Take(length).Select(c => InvalidNameChars.Contains(c) ? '_' : c));
         }
 
         public override string ToString()
