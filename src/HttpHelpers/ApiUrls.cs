@@ -52,5 +52,11 @@ namespace SelveNor.HttpHelpers
         /// POST &lt;user&gt; with an email, as an administrator: that user's API key.
         /// </summary>
         public const string UserApiKey = "/apikey";
+
+        /// <summary>
+        /// GET: the account's received messages (?hours=N or ?since=UTC time); "/{id}" one of
+        /// them, "/{id}/attachments" its attachments (DELETE).
+        /// </summary>
+        public const string Inbox = "/inbox";
     }
 }
