@@ -4,8 +4,13 @@ namespace SelveNor.FileSystem
 {
     public class LocalFileSystem : ILocalFileSystem
     {
-        public ISyncLocalFolderInfo OpenFolder(string path) => throw new NotImplementedException();
+        /// <summary>
+        /// Linux file systems tell names apart by case; Windows and macOS ones don't.
+        /// </summary>
+        internal static StringComparer NameComparer { get; } = OperatingSystem.IsLinux() ? StringComparer.Ordinal : StringComparer.OrdinalIgnoreCase;
 
-        public StringComparer LocalFileNameComparer => StringComparer.Ordinal;
+        public ISyncLocalFolderInfo OpenFolder(string path) => new SyncLocalFolderInfo(path);
+
+        public StringComparer LocalFileNameComparer => NameComparer;
     }
 }

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Linq;
 
 namespace SelveNor.FileSystem
 {
@@ -15,12 +16,17 @@ namespace SelveNor.FileSystem
 
         public bool HasConfirmedSubfolder(RemoteMoniker moniker)
         {
-            throw new System.NotImplementedException();
+            return ConfirmedSubfolders.Any(m => m.Id == moniker?.Id);
         }
 
+        /// <summary>
+        /// Replaces the list, so a loop over the old one may go on.
+        /// </summary>
         public bool RemoveConfirmedSubfolder(RemoteMoniker moniker)
         {
-            throw new System.NotImplementedException();
+            var count = ConfirmedSubfolders.Count;
+            ConfirmedSubfolders = ConfirmedSubfolders.Where(m => m.Id != moniker?.Id).ToList();
+            return ConfirmedSubfolders.Count < count;
         }
     }
 }

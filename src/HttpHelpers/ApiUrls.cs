@@ -21,5 +21,59 @@ namespace SelveNor.HttpHelpers
         /// Uploaded attachments; "/{id}" is one of them.
         /// </summary>
         public const string SessionAttachment = "/attachment";
+
+        /// <summary>
+        /// Sync shares: POST &lt;share&gt; with a name creates one and answers its id.
+        /// </summary>
+        public const string Shares = "/shares";
+
+        /// <summary>
+        /// DELETE: the share, named by its id or its name (as in the paths below).
+        /// </summary>
+        public const string Share = "/shares/{0}";
+
+        /// <summary>
+        /// POST: the share's deleted folders and files are removed for good.
+        /// </summary>
+        public const string SharePurge = "/shares/{0}/purge";
+
+        /// <summary>
+        /// GET: the share's top folder with its subfolders and files.
+        /// </summary>
+        public const string ShareRootFolder = "/shares/{0}/folders/root";
+
+        /// <summary>
+        /// A share's folder: GET it with its subfolders and files (deleted ones flagged), POST
+        /// &lt;folder&gt; with a name makes a subfolder, PUT &lt;folder&gt; with a name or parent_id
+        /// renames or moves it, DELETE (?permanent=true) deletes it.
+        /// </summary>
+        public const string ShareFolder = "/shares/{0}/folders/{1}";
+
+        /// <summary>
+        /// A file of a share's folder: PUT &lt;file&gt; with a name renames it, DELETE deletes it.
+        /// </summary>
+        public const string ShareFile = "/shares/{0}/folders/{1}/files/{2}";
+
+        /// <summary>
+        /// GET: a share file's content.
+        /// </summary>
+        public const string ShareFileContent = "/shares/{0}/files/{1}/content";
+
+        /// <summary>
+        /// POST &lt;upload&gt; with folder_id and name (a new file) or file_id (a new version):
+        /// the upload's id.
+        /// </summary>
+        public const string ShareUploads = "/shares/{0}/uploads";
+
+        /// <summary>
+        /// PUT: chunk {2} of {3} of upload {1}, in any order; the answer is the &lt;file&gt; once
+        /// every chunk is there.
+        /// </summary>
+        public const string ShareUploadChunk = "/shares/{0}/uploads/{1}?chunk={2}&chunks={3}";
+
+        /// <summary>
+        /// GET: the share's change log after an entry id or a yyyyMMdd date, oldest first.
+        /// </summary>
+        public const string ShareLog = "/shares/{0}/log?after={1}";
     }
 }

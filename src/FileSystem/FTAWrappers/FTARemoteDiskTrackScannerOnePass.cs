@@ -1,15 +1,29 @@
-using System;
 using System.Threading.Tasks;
 using SelveNor.RestApi;
 
 namespace SelveNor.FileSystem.FTAWrappers
 {
+    /// <summary>
+    /// The share's API and the transfers of its files.
+    /// </summary>
     public class FTARemoteDiskTrackScannerOnePass
     {
-        public IRemoteDiskAPI RemoteDisk { get; } = new RemoteDiskParser();
+        private readonly RemoteDiskParser parser = new RemoteDiskParser();
 
-        public Task<IRemoteFileHandler> StartUploadAsync(RemoteFileInfo fileInfo) => throw new NotImplementedException();
+        public IRemoteDiskAPI RemoteDisk => parser;
 
-        public Task<IRemoteFileHandler> StartDownloadAsync(RemoteFileInfo fileInfo) => throw new NotImplementedException();
+        /// <summary>
+        /// Opens an upload on the server: a new version of fileInfo, or a new file of its name
+        /// when it has no server file.
+        /// </summary>
+        public async Task<IRemoteFileHandler> StartUploadAsync(RemoteFileInfo fileInfo)
+        {
+            return new RemoteFileHandler(parser, fileInfo.Id, await parser.StartUploadAsync(fileInfo));
+        }
+
+        public Task<IRemoteFileHandler> StartDownloadAsync(RemoteFileInfo fileInfo)
+        {
+            return Task.FromResult<IRemoteFileHandler>(new RemoteFileHandler(parser, fileInfo.Id, null));
+        }
     }
 }
