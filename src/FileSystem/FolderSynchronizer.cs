@@ -103,12 +103,13 @@ namespace SelveNor.FileSystem
             var unlinked = (folder.Exists ? new DirectoryInfo(folder.FolderPath).GetFiles() : Array.Empty<FileInfo>())
                 .Where(f => !LocalFolderInfoProvider.IsStateFile(f.Name))
                 .ToDictionary(f => f.Name, LocalFileSystem.NameComparer);
+            RemoteFileInfo Current(LocalFileInfo link) => serverFiles.FirstOrDefault(s => s.Id == link.MappedInfo.Id && !s.IsDeleted);
             var missing = new List<LocalFileInfo>();
             foreach (var link in links)
             {
                 if (unlinked.Remove(link.FileName, out var file))
                 {
-                    Add(file, link, serverFiles);
+                    Add(file, link, Current(link));
                 }
                 else
                 {
@@ -122,30 +123,30 @@ namespace SelveNor.FileSystem
                 {
                     unlinked.Remove(renamed.Name);
                 }
-                Add(renamed ?? new FileInfo(Path.Combine(folder.FolderPath, link.FileName)), link, serverFiles);
+                Add(renamed ?? new FileInfo(Path.Combine(folder.FolderPath, link.FileName)), link, Current(link));
             }
             foreach (var server in serverFiles.Where(s => !s.IsDeleted && IsSafeName(s.Name) && links.All(l => l.MappedInfo.Id != s.Id)))
             {
                 if (unlinked.Remove(server.Name, out var file))
                 {
-                    pending.Add(Map(file, null, server));
+                    Add(file, null, server);
                 }
                 else if (includeServerFiles && !mappedNames.Contains(server.Name))
                 {
-                    pending.Add(Map(new FileInfo(Path.Combine(folder.FolderPath, server.Name)), null, server));
+                    Add(new FileInfo(Path.Combine(folder.FolderPath, server.Name)), null, server);
                 }
             }
             return Task.CompletedTask;
         }
 
-        private void Add(FileInfo file, LocalFileInfo link, List<RemoteFileInfo> serverFiles)
+        private void Add(FileInfo file, LocalFileInfo link, RemoteFileInfo server)
         {
-            pending.Add(Map(file, link, serverFiles.FirstOrDefault(s => s.Id == link.MappedInfo.Id && !s.IsDeleted)));
+            mappedNames.Add(file.Name);
+            pending.Add(Map(file, link, server));
         }
 
         private SyncLocalFileInfo Map(FileInfo file, LocalFileInfo link, RemoteFileInfo server)
         {
-            mappedNames.Add(file.Name);
             var info = new SyncLocalFileInfo(file) { Parent = folder, Link = link };
             info.FileInfo.MappedInfo = server ?? RemoteFileInfo.Missing(file.Name, remote.Id);
             return info;
