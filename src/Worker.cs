@@ -825,7 +825,8 @@ namespace SelveNor
             /// <param name="id">Attachment id</param>
             public void AddAttachment(string id)
             {
-                _attachments.Add(id);
+                // Uploads run at the same time, so the sets are changed under a lock.
+                lock (_attachments) _attachments.Add(id);
                 ConfirmAttachment(id);
             }
 
@@ -835,7 +836,7 @@ namespace SelveNor
             /// <param name="id">Attachment id</param>
             public void ConfirmAttachment(string id)
             {
-                _attachmentsConfirmed.Add(id);
+                lock (_attachments) _attachmentsConfirmed.Add(id);
             }
 
             public void AddAttachments(IEnumerable<string> ids)
@@ -899,7 +900,7 @@ namespace SelveNor
 
             protected override void OnAttachmentUploaded(string attachmentId)
             {
-                _attachments.Add(attachmentId);
+                lock (_attachments) _attachments.Add(attachmentId);
             }
         }
 
