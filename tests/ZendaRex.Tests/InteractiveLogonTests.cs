@@ -20,6 +20,7 @@ namespace ZendaRex.Tests
         }
 
         [Fact]
+        [System.Runtime.Versioning.SupportedOSPlatform("linux")]
         public async Task SignsInThroughTheBrowserAndSavesTheKeyAsync()
         {
             using var cli = new Cli();
