@@ -161,10 +161,6 @@ namespace SelveNor.Fta
                 {
                     AddCredentials(request);
                 }
-                foreach (var header in reader.Headers)
-                {
-                    request.Headers.TryAddWithoutValidation(header.Key, header.Value);
-                }
                 using (var response = await SendAsync(request, HttpCompletionOption.ResponseContentRead, reader))
                 {
                     return new HttpResponseData

@@ -1,5 +1,3 @@
-using System.Collections.Generic;
-
 namespace SelveNor.HttpHelpers
 {
     /// <summary>
@@ -8,10 +6,5 @@ namespace SelveNor.HttpHelpers
     public class HttpReader
     {
         public ExpectHttpStatus ExpectHttpStatus { get; set; }
-
-        /// <summary>
-        /// Extra request headers.
-        /// </summary>
-        public Dictionary<string, string> Headers { get; } = new Dictionary<string, string>();
     }
 }

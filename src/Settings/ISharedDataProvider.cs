@@ -5,8 +5,5 @@ namespace SelveNor.Settings
     /// </summary>
     public interface ISharedDataProvider
     {
-        string GetValue(string name);
-
-        void SetValue(string name, string value);
     }
 }

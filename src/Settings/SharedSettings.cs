@@ -1,5 +1,4 @@
 using System;
-using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Xml.Linq;
@@ -116,11 +115,6 @@ namespace SelveNor.Settings
             {
                 ChunkLengthToUpload = chunkSize;
             }
-        }
-
-        public override string ToString()
-        {
-            return string.Format(CultureInfo.InvariantCulture, "{0} ({1})", DefaultBaseUrl, UserName);
         }
     }
 }

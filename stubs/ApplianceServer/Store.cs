@@ -74,8 +74,6 @@ namespace ApplianceServer
         /// SHA-256 of Content, lowercase hex.
         /// </summary>
         public string Checksum { get; set; }
-
-        public DateTime UploadedAt { get; set; } = DateTime.UtcNow;
     }
 
     /// <summary>

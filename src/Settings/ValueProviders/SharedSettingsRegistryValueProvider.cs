@@ -50,18 +50,6 @@ namespace SelveNor.Settings.ValueProviders
             WriteAll(values);
         }
 
-        public string GetValue(string name)
-        {
-            return Get(ReadAll(), name);
-        }
-
-        public void SetValue(string name, string value)
-        {
-            var values = ReadAll();
-            values[name] = value;
-            WriteAll(values);
-        }
-
         private static string Get(Dictionary<string, string> values, string name)
         {
             return values.TryGetValue(name, out var value) && !string.IsNullOrEmpty(value) ? value : null;
