@@ -89,12 +89,14 @@ namespace ZendaRex.Tests
         [InlineData(3000, "multipart", 3)]
         public async Task ChunksOfTheChunkLengthAsync(int size, string mode, int chunks)
         {
+            // Two files upload at once, each in chunks and with its own stored session.
             using var cli = new Cli();
-            var path = cli.File("chunked.bin", new string('c', size));
-            var result = await cli.RunAsync(Url, "/api_key:KEY-ALICE", "/n", "/chunk:1", "/uploadmode:" + mode, "/c:a", "/f:chunked.bin");
-            var attachment = await GetAsync("api/attachment/" + result.Out.Trim().Split('\n').Last(), "KEY-ALICE");
-            Assert.Equal(chunks, (int)attachment.Element("chunks"));
-            Assert.Equal(Sha256(path), (string)attachment.Element("checksum"));
+            var paths = new[] { cli.File("chunked.bin", new string('c', size)), cli.File("other.bin", new string('o', size)) };
+            var result = await cli.RunAsync(Url, "/api_key:KEY-ALICE", "/n", "/chunk:1", "/uploadmode:" + mode, "/c:a", "/f:chunked.bin", "/f:other.bin");
+            Assert.True(result.ExitCode == 0, result.ToString());
+            var attachments = await Task.WhenAll(result.Out.Trim().Split('\n').Skip(1).Select(id => GetAsync("api/attachment/" + id.Trim(), "KEY-ALICE")));
+            Assert.All(attachments, attachment => Assert.Equal(chunks, (int)attachment.Element("chunks")));
+            Assert.Equal(paths.Select(Sha256).OrderBy(c => c), attachments.Select(a => (string)a.Element("checksum")).OrderBy(c => c));
         }
 
         [Fact]

@@ -13,6 +13,9 @@ namespace SelveNor.Services.XmlServices
     /// </summary>
     public class UploadSessionStorageXml : IUploadAttachmentState
     {
+        // Parallel uploads write, read and delete their session files in the same folder.
+        private static readonly object FolderLock = new object();
+
         /// <summary>
         /// Called with each session that starts.
         /// </summary>
@@ -39,25 +42,31 @@ namespace SelveNor.Services.XmlServices
                 return;
             }
             var file = new FileInfo(session.FilePath);
-            Directory.CreateDirectory(Folder);
-            new XElement("session",
-                new XElement("attachment_id", session.AttachmentId),
-                new XElement("chunk_length", session.StartedChunkLength),
-                new XElement("file_length", file.Length),
-                new XElement("file_time", file.LastWriteTimeUtc.Ticks)).Save(GetPath(session.FilePath, session.FileAlias));
+            lock (FolderLock)
+            {
+                Directory.CreateDirectory(Folder);
+                new XElement("session",
+                    new XElement("attachment_id", session.AttachmentId),
+                    new XElement("chunk_length", session.StartedChunkLength),
+                    new XElement("file_length", file.Length),
+                    new XElement("file_time", file.LastWriteTimeUtc.Ticks)).Save(GetPath(session.FilePath, session.FileAlias));
+            }
         }
 
         public void DropAttachment(string attachmentId)
         {
-            if (!Directory.Exists(Folder))
+            lock (FolderLock)
             {
-                return;
-            }
-            foreach (var path in Directory.GetFiles(Folder, "*.xml"))
-            {
-                if ((string)XElement.Load(path).Element("attachment_id") == attachmentId)
+                if (!Directory.Exists(Folder))
                 {
-                    File.Delete(path);
+                    return;
+                }
+                foreach (var path in Directory.GetFiles(Folder, "*.xml"))
+                {
+                    if ((string)XElement.Load(path).Element("attachment_id") == attachmentId)
+                    {
+                        File.Delete(path);
+                    }
                 }
             }
         }
@@ -70,25 +79,28 @@ namespace SelveNor.Services.XmlServices
 
         private UploadAttachmentSession Load(string filePath, string alias)
         {
-            var path = GetPath(filePath, alias);
-            if (!File.Exists(path))
+            lock (FolderLock)
             {
-                return null;
+                var path = GetPath(filePath, alias);
+                if (!File.Exists(path))
+                {
+                    return null;
+                }
+                var stored = XElement.Load(path);
+                var file = new FileInfo(filePath);
+                if ((long)stored.Element("file_length") != file.Length || (long)stored.Element("file_time") != file.LastWriteTimeUtc.Ticks)
+                {
+                    File.Delete(path);
+                    return null;
+                }
+                return new UploadAttachmentSession
+                {
+                    FilePath = filePath,
+                    FileAlias = alias,
+                    AttachmentId = (string)stored.Element("attachment_id"),
+                    StartedChunkLength = (long)stored.Element("chunk_length"),
+                };
             }
-            var stored = XElement.Load(path);
-            var file = new FileInfo(filePath);
-            if ((long)stored.Element("file_length") != file.Length || (long)stored.Element("file_time") != file.LastWriteTimeUtc.Ticks)
-            {
-                File.Delete(path);
-                return null;
-            }
-            return new UploadAttachmentSession
-            {
-                FilePath = filePath,
-                FileAlias = alias,
-                AttachmentId = (string)stored.Element("attachment_id"),
-                StartedChunkLength = (long)stored.Element("chunk_length"),
-            };
         }
 
         private string GetPath(string filePath, string alias)
