@@ -469,11 +469,9 @@ namespace SelveNor
 
                                         case "maxFolderLength":
                                     case "maxfolderlength":
-                                        // NumberStyles.None rejects signs and spaces. The test
-                                        // keeps the value strictly between 5 and 250, so the
-                                        // accepted range is 6 to 249.
-                                        if (int.TryParse(value, NumberStyles.None, CultureInfo.InvariantCulture, out var length) && length > 5 &&
-                                            length < 250)
+                                        // NumberStyles.None rejects signs and spaces.
+                                        if (int.TryParse(value, NumberStyles.None, CultureInfo.InvariantCulture, out var length) && length >= 5 &&
+                                            length <= 250)
                                         {
                                             worker.DownloadMaxFolderLength = length;
                                         }

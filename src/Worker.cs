@@ -185,9 +185,7 @@ namespace SelveNor
 
         public static Task WriteErrorAsync(string msgFormat, params object[] parameters)
         {
-            // The formatted text is passed through Format again with no arguments. Any braces left
-            // in the inserted values would make this throw.
-            return WriteErrorAsync(string.Format(string.Format(CultureInfo.CurrentCulture, msgFormat, parameters), Array.Empty<object>()));
+            return WriteErrorAsync(string.Format(CultureInfo.CurrentCulture, msgFormat, parameters));
         }
 
         public static async Task WriteErrorAsync(string msg)

@@ -38,6 +38,10 @@ namespace ZendaRex.Tests
         [InlineData("ERROR: server uri not specified", 3, "/to:a@b.c", "/r:42")]
         [InlineData("ERROR: specify API key", 1, "/url:http://127.0.0.1:9/", "/to:a@b.c", "/r:42")]
         [InlineData("ERROR: /syncShare must be specified", 1, "sync", "/syncmode:u", "/synctarget:x")]
+        [InlineData("ERROR /maxFolderLength:4: you need to specify integer value between 5 and 250 inclusive", 1, "/maxFolderLength:4")]
+        [InlineData("ERROR /maxFolderLength:251: you need to specify integer value between 5 and 250 inclusive", 1, "/maxFolderLength:251")]
+        [InlineData("ERROR: specify API key", 1, "/url:http://127.0.0.1:9/", "/downloadTo:in", "/maxFolderLength:5")]
+        [InlineData("ERROR: specify API key", 1, "/url:http://127.0.0.1:9/", "/downloadTo:in", "/maxFolderLength:250")]
         public async Task ArgumentMistakesGiveTheirExitCodeAsync(string message, int exitCode, params string[] args)
         {
             using var cli = new Cli();
