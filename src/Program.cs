@@ -329,7 +329,7 @@ namespace SelveNor
                                             case 'b':
                                                 worker.SyncMode = SyncMode.UploadOrDownload;
                                                 break;
-                                            case 's':
+                                            case 's' when value.Length > 1:
                                                 // An "s" value reads a second character to pick the
                                                 // share operation. Any other second character leaves
                                                 // the operation unchanged.

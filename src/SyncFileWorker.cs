@@ -103,8 +103,8 @@ namespace SelveNor
             {
                 case SyncMode.DownloadOnly:
                     // Download-only must never change the server, so uploads and server-side
-                    // renames are suppressed.
-                    if(action == SyncAction.Upload || action == SyncAction.Rename)
+                    // deletes are suppressed.
+                    if(action == SyncAction.Upload || action == SyncAction.DeleteRemote)
                     {
                         prohibited = true;
                     }

@@ -402,7 +402,10 @@ namespace SelveNor
 
                     switch (t.Action)
                     {
+                        // A restore brings the item back as a create does, so a restored item
+                        // that is still here is kept.
                         case RemoteDiskLogAction.Create:
+                        case RemoteDiskLogAction.Restore:
                             if (t.LogType == RemoteDiskLogType.Folder)
                             {
                                 var localCopyTask = GetLocalFolderByIdAsync(t.FolderID);
@@ -448,9 +451,6 @@ namespace SelveNor
                             break;
                         case RemoteDiskLogAction.Delete:
                         case RemoteDiskLogAction.PermanentDelete:
-                        // Restore shares the delete handling, so a restored folder or file goes
-                        // through the same delete-if-unchanged path.
-                        case RemoteDiskLogAction.Restore:
                             switch (t.LogType)
                             {
                                 case RemoteDiskLogType.Folder:
@@ -620,7 +620,7 @@ namespace SelveNor
         private ISyncLocalFolderInfo GetLocalFolderByRemoteFolderId(string folderId)
         {
             // Returns the first match; folders added twice for the same id both stay in the bag.
-            return localFolders.FirstOrDefault(f => f.RemoteFolder.Id == folderId);
+            return localFolders.FirstOrDefault(f => f.RemoteFolder?.Id == folderId);
         }
 
         private async Task<ISyncLocalFolderInfo> GetLocalFolderByIdAsync(string folderID)
@@ -926,7 +926,7 @@ namespace SelveNor
                     {
                         // The rename is not awaited here; it is awaited below after the move
                         // handling.
-                        renameTask = Task.Factory.StartNew(() =>
+                        renameTask = Task.Run(() =>
                                     API.RenameFolderAsync(folderId, localFolderName))
                             .ContinueWith(async t =>
                             {
@@ -938,7 +938,7 @@ namespace SelveNor
                                 {
                                     Utils.LogError(t.Exception);
                                 }
-                            });
+                            }).Unwrap();
                     }
                     else
                     {
@@ -953,7 +953,6 @@ namespace SelveNor
                 var incomingParentFolderID = remoteFolderInfo.ParentFolderId;
                 if (incomingParentFolderID != parentFolderId)
                 {
-                    remoteFolderInfo.ParentFolderId = parentFolderId;
                     var localFolderInfo = FolderInfoProvider.ReadRemoteFolderInfo(localFolder);
                     // If the server's parent still equals the recorded parent, the folder was
                     // moved locally and the move goes to the server; otherwise it moved on the
@@ -969,6 +968,9 @@ namespace SelveNor
                     }
                     else
                     {
+                        // Until the local move is done, the state keeps the local parent, so a
+                        // later sync tries the move again.
+                        remoteFolderInfo.ParentFolderId = parentFolderId;
                         await Utils.ExecuteTaskAndLogError(async () =>
                         {
                             var parentFolder = await GetLocalFolderByIdAsync(incomingParentFolderID);

@@ -338,6 +338,8 @@ namespace SelveNor
             {
                 SetUploader(uploader);
                 currentUploader = uploader;
+                // A call that ended early left its worker, which holds that call's uploader.
+                currentWorker = null;
                 uploader.SettingsProvider = SettingsProvider;
                 uploader.Services.NoAutoSaveSettings = NoSave;
                 uploader.Services.TolerateReadSettingsFailure = TolerateReadSettingsFailure;

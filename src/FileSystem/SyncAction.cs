@@ -16,6 +16,5 @@ namespace SelveNor.FileSystem
         DownloadNewName,
         DeleteLocal,
         DeleteRemote,
-        Rename,
     }
 }

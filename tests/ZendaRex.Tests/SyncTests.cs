@@ -102,6 +102,21 @@ namespace ZendaRex.Tests
         }
 
         [Fact]
+        public async Task FolderRenameTheServerRefusesIsLoggedAsync()
+        {
+            using var cli = new Cli();
+            var share = await CreateShareAsync(cli);
+            cli.File("A/x/g.txt", "g");
+            await SyncAsync(cli, "/syncmode:u", "/synctarget:A", "/syncshare:" + share);
+            await SyncAsync(cli, "/syncmode:d", "/synctarget:B", "/syncshare:" + share);
+            cli.File("B/z/z.txt", "z");
+            await SyncAsync(cli, "/syncmode:b", "/synctarget:B", "/syncshare:" + share);
+            Directory.Move(Path.Combine(cli.WorkDir, "A/x"), Path.Combine(cli.WorkDir, "A/z"));
+            Assert.Equal(0, (await SyncAsync(cli, "/syncmode:b", "/synctarget:A", "/syncshare:" + share)).ExitCode);
+            Assert.Contains("A folder named z is there already", File.ReadAllText(Path.Combine(cli.Home, ".config/ZendaRex/ZendaRex.log")));
+        }
+
+        [Fact]
         public async Task ShareIsPurgedAndDeletedAsync()
         {
             using var cli = new Cli();
