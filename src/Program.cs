@@ -162,7 +162,7 @@ namespace SelveNor
                             var settings = factory.CreatePolicy<SharedSettings>();
                             worker.SetStaticProvider(settings);
                             factory.Register<ISettingsProvider>(worker.SettingsProvider);
-                            factory.Register<ISelveNorerviceRequestSettings>(settings);
+                            factory.Register<ISelveNorServiceRequestSettings>(settings);
                         }
 
                         // by default, validate recipients and show verbose output

@@ -41,7 +41,7 @@ namespace SelveNor.Fta
         /// <summary>
         /// The server and key of the requests.
         /// </summary>
-        protected ISelveNorerviceRequestSettings SelectedSettings => Services.RequestSettings ?? SettingsProvider.CurrentSettings;
+        protected ISelveNorServiceRequestSettings SelectedSettings => Services.RequestSettings ?? SettingsProvider.CurrentSettings;
 
         /// <summary>
         /// Reads the account's settings from the server into the settings provider, and saves

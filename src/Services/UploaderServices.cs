@@ -14,7 +14,7 @@ namespace SelveNor.Services
         /// The server and key of the requests; the settings provider's settings when null.
         /// </summary>
         [DependencyInjection]
-        public ISelveNorerviceRequestSettings RequestSettings { get; set; }
+        public ISelveNorServiceRequestSettings RequestSettings { get; set; }
 
         [DependencyInjection]
         public IContentEncodingService ContentEncoder { get; set; } = new XmlContentEncodingService();

@@ -8,7 +8,7 @@ namespace SelveNor.Settings
     /// <summary>
     /// The client's settings: the server and credentials, and the limits the server sets.
     /// </summary>
-    public class SharedSettings : ISelveNorerviceRequestSettings
+    public class SharedSettings : ISelveNorServiceRequestSettings
     {
         private static readonly Version AnonymousFileDropVersion = new Version(2, 3, 29);
         private static readonly Version CurrentApiVersion = new Version(2, 0);

@@ -5,7 +5,7 @@ namespace SelveNor.Settings
     /// <summary>
     /// What a request to the server needs: the server's address and the API key.
     /// </summary>
-    public interface ISelveNorerviceRequestSettings
+    public interface ISelveNorServiceRequestSettings
     {
         Uri ResolveUri();
 
