@@ -826,12 +826,12 @@ namespace SelveNor
                                         // Every match in that one folder is added. No subfolders
                                         // are searched.
                                         var dir = Path.GetDirectoryName(value);
-                                        var name2 = Path.GetFileName(value);
+                                        var fileNamePattern = Path.GetFileName(value);
 
                                         // A bare file name is looked up in the current directory.
                                         if (string.IsNullOrEmpty(dir))
                                             dir = ".";
-                                        var filenames = Directory.GetFiles(dir, name2, SearchOption.TopDirectoryOnly);
+                                        var filenames = Directory.GetFiles(dir, fileNamePattern, SearchOption.TopDirectoryOnly);
                                         if (filenames.Length == 0)
                                         {
                                             await WriteErrorAsync(

@@ -132,7 +132,6 @@ namespace SelveNor
 
         public Task<RemoteFileInfo> ExecuteUploadFile(int uploadChunkKb)
         {
-            LocalFileInfo localinfo = targetFileInfo.FileInfo;
             // Uploads as a new server file: only the folder and local name are carried over, not
             // the remote Id, so the server assigns identity.
             return UploadFileAsync(syncFileInfo.Synchronizer, updateFileWorker, targetFileInfo, new RemoteFileInfo()
@@ -140,7 +139,7 @@ namespace SelveNor
                 FolderId = remoteFile.FolderId,
                 Moniker = new RemoteMoniker()
                 {
-                    Name = localinfo.FileName,
+                    Name = targetFileInfo.FileInfo.FileName,
                 }
             }, uploadChunkKb);
         }
@@ -200,8 +199,7 @@ namespace SelveNor
         /// </summary>
         public async Task ExecuteRenamesAsync()
         {
-            var fileInfo = targetFileInfo.FileInfo;
-            string localFileName = fileInfo.FileName;
+            string localFileName = targetFileInfo.FileInfo.FileName;
             if (!FileSystem.LocalFileNameComparer.Equals(remoteFile.Name, localFileName))
             {
                 // A non-empty last-synced name that differs from the current local name means the
@@ -213,10 +211,10 @@ namespace SelveNor
                 {
                     if (syncMode != SyncMode.DownloadOnly)
                     {
-                        RemoteFileInfo newremoteFile = await RenameServerFileAsync(localFileName);
-                        if (newremoteFile != null)
+                        RemoteFileInfo newRemoteFile = await RenameServerFileAsync(localFileName);
+                        if (newRemoteFile != null)
                         {
-                            syncFileInfo.Synchronizer.SaveState(targetFileInfo.FileInfo, newremoteFile);
+                            syncFileInfo.Synchronizer.SaveState(targetFileInfo.FileInfo, newRemoteFile);
                         }
                     }
                 }
@@ -281,10 +279,10 @@ namespace SelveNor
 
             // Only some chunk responses may carry the file info; the first with a non-empty Id is
             // taken.
-            var resultFolder = concurrentUploads.Select(r => r.Result).Where(r => !string.IsNullOrEmpty(r?.Id)).FirstOrDefault();
-            if(resultFolder != null)
+            var uploadedFile = concurrentUploads.Select(r => r.Result).Where(r => !string.IsNullOrEmpty(r?.Id)).FirstOrDefault();
+            if(uploadedFile != null)
             {
-                folderSynchronizer.SaveState(targetFileInfo.FileInfo, resultFolder);
+                folderSynchronizer.SaveState(targetFileInfo.FileInfo, uploadedFile);
             }
             else
             {
@@ -292,7 +290,7 @@ namespace SelveNor
                 // unchanged.
                 throw new InvalidOperationException("Server didn't return info for uploaded file " + remoteFile.FolderId + "/" + remoteFile.Name);
             }
-            return resultFolder;
+            return uploadedFile;
         }
 
         public async Task<RemoteFileInfo> RenameServerFileAsync(string localFileName)

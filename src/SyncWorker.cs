@@ -837,9 +837,9 @@ namespace SelveNor
                         // download runs.
                         if (renameTo != null)
                         {
-                            var odDownload = syncMode != SyncMode.Upload;
+                            var doDownload = syncMode != SyncMode.Upload;
                             var taskUpload = helper.ExecuteUploadFile(UploadChunkKb);
-                            Task downloadTask = odDownload
+                            Task downloadTask = doDownload
                                 ? helper.DownloadFileAsync(downloadRemoteFile, renameTo)
                                 : Task.CompletedTask;
                             await Task.WhenAll(downloadTask, taskUpload);
@@ -1052,9 +1052,9 @@ namespace SelveNor
                             var newName = serverCache.FindUniqueName(checkRemoteInfo.Name,
                                 checkRemoteInfo.UpdatedAt);
                             await API.RenameFolderAsync(checkRemoteInfo.Id, newName);
-                            var monyker = checkRemoteInfo.Moniker;
-                            monyker.Name = newName;
-                            checkRemoteInfo.Moniker = monyker;
+                            var moniker = checkRemoteInfo.Moniker;
+                            moniker.Name = newName;
+                            checkRemoteInfo.Moniker = moniker;
                         }
                     }
                     else
