@@ -1442,7 +1442,7 @@ namespace SelveNor
             if (mode == null || mode.Value == WorkerMode.Download)
             {
                 sb.AppendLine(string.Format(CultureInfo.InvariantCulture,"To download files: ZendaRex /downloadTo:folderMask [/maxFolderLength:{0}] [/url:url] [/api_key:api key] [/u:username] [/p:password] [/k] [/c:s[ilent]|v[erbose]] [/downloadOverwrite] [/downloadDelete] [/downloadAppendMessageId] [/sent_in_the_last:HOURS]|[/sent_after:YYYYMMDD] ",
-                    200));
+                    Worker.MaxFolderLengthDefault));
                 sb.AppendLine();
             }
 
@@ -1513,7 +1513,7 @@ namespace SelveNor
                 sb.AppendLine("YYYY=4 digits, YY,MM,DD= 2 digits (zero-padded), M,D = 1 or 2 digits (no padding)");
                 sb.AppendLine("[DOMAIN|SENDER|SUBJECT]:XXX means cropping string to XXX digits (optional)");
                 sb.AppendLine(string.Format(CultureInfo.InvariantCulture,"/maxFolderLength: crop folder name to specified length (default is {0})",
-                    200));
+                    Worker.MaxFolderLengthDefault));
                 sb.AppendLine("/downloadOverwrite overwrite any files while downloading");
                 sb.AppendLine("/downloadDelete delete files from the server after they have been successfully downloaded");
                 sb.AppendLine("/sent_after:YYYYMMDD only download files that have been uploaded after specified date in YYYYMMDD format");

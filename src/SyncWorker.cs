@@ -751,8 +751,7 @@ namespace SelveNor
                     // folder sync mode is not Upload.
                     if (synchronizer.IsNewFile(localFile.FileInfo))
                     {
-                        LocalFileInfo localFileInfo = localFile.FileInfo;
-                        localFileInfo.MappedInfo.FolderId = folderId;
+                        localFile.FileInfo.MappedInfo.FolderId = folderId;
                         var newSyncInfo = new SyncFileInfo { LocalFile = localFile, Synchronizer = synchronizer };
                         var task = SyncFileAndChain(newSyncInfo, SyncMode.Upload);
                         syncOperations.Add(task);
@@ -907,8 +906,6 @@ namespace SelveNor
                 // We've encountered a loop.
                 return;
             }
-
-            _ = fileOperations.Keys.ToArray();
 
             var folderId = localFolder.RemoteFolder.Id;
             var remoteFolderInfo =

@@ -524,7 +524,7 @@ namespace SelveNor
                             var allPaths = new ConcurrentDictionary<string, string>(StringComparer.OrdinalIgnoreCase);
                             if (messages != null && messages.Messages != null)
                             {
-                                foreach (XmlMessage info in messages.Messages)
+                                foreach (var info in messages.Messages)
                                 {
                                     try
                                     {
@@ -888,7 +888,6 @@ namespace SelveNor
 
             public Task DeleteAttachmentAsync(string attachmentId)
             {
-                var settings = SelectedSettings;
                 Services.UploadStateFactory.DropAttachment(attachmentId);
                 return ExecuteRequestWithLoginAsync(ApiUrls.SessionAttachment + "/" + attachmentId, HttpMethod.Delete, null, false,
                     httpReader =>
@@ -1031,10 +1030,9 @@ namespace SelveNor
                 UploadedAttachmentInfo fileInfoFinal;
                 do
                 {
-                    var info = WorkerMode != WorkerMode.FileDropAnonymous ?
+                    fileInfoFinal = WorkerMode != WorkerMode.FileDropAnonymous ?
                             await CurrentWorker.GetAttachmentInfoAsync(attachmentId)
                         : await CurrentWorker.GetAttachmentFileDropInfoAsync(attachmentId);
-                    fileInfoFinal = info;
                 } while (!(fileInfoFinal.IsProcessed ?? true));
                 // An infected result counts only when the server reported a processing state.
                 if (fileInfoFinal.IsProcessed.HasValue && fileInfoFinal.IsInfected.GetValueOrDefault(false))
